@@ -2,7 +2,7 @@
 using System;
 using Mono.Cecil;
 
-namespace CorFlags {
+namespace SustitutoCorflags {
 	static class Program {
 		/// <summary>
 		/// Marca el ensamblado args[0] como de 32 bits; devuelve 0 si lo consigue.

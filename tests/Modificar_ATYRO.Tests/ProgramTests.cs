@@ -57,7 +57,7 @@ namespace ModificarAtyroPara64bits.Tests {
 
 		static bool Es32Bits(string archivo) {
 			using (PEReader lector = new PEReader(File.OpenRead(archivo)))
-				return (lector.PEHeaders.CorHeader.Flags & System.Reflection.PortableExecutable.CorFlags.Requires32Bit) != 0;
+				return (lector.PEHeaders.CorHeader.Flags & CorFlags.Requires32Bit) != 0;
 		}
 	}
 }
