@@ -44,10 +44,7 @@ namespace ModificarAtyroPara64bits {
 			// Reconfigurar cada archivo
 			int nOK = 0;
 			for (int nLupe = 0; nLupe < atyroPaths.Length; nLupe++) {
-				System.Diagnostics.Process psCorflags = new System.Diagnostics.Process();
-				psCorflags.StartInfo.FileName = "corflags.exe";
-				psCorflags.StartInfo.Arguments = "\"" + atyroPaths[nLupe] + "\" /32BIT+";
-				psCorflags = System.Diagnostics.Process.Start("corflags.exe", "\"" + atyroPaths[nLupe] + "\" /32BIT+");
+				System.Diagnostics.Process psCorflags = System.Diagnostics.Process.Start("corflags.exe", "\"" + atyroPaths[nLupe] + "\" /32BIT+");
 				if (psCorflags != null) {
 					psCorflags.WaitForExit();
 					if (psCorflags.ExitCode == 0) {
