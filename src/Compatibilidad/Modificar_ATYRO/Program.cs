@@ -74,8 +74,7 @@ namespace ModificarAtyroPara64bits {
 			if (!System.IO.Directory.Exists(path)) {
 				return new String[0];
 			}
-			String[] vect = System.IO.Directory.GetFiles(path, pattern, SearchOption.AllDirectories);
-			return vect;
+			return System.IO.Directory.GetFiles(path, pattern, SearchOption.AllDirectories);
 		}
 
 		/// <summary>
