@@ -43,8 +43,8 @@ namespace ModificarAtyroPara64bits {
 
 			// Reconfigurar cada archivo
 			int nOK = 0;
-			for (int nLupe = 0; nLupe < atyroPaths.Length; nLupe++) {
-				System.Diagnostics.Process psCorflags = System.Diagnostics.Process.Start("corflags.exe", "\"" + atyroPaths[nLupe] + "\" /32BIT+");
+			for (int i = 0; i < atyroPaths.Length; i++) {
+				System.Diagnostics.Process psCorflags = System.Diagnostics.Process.Start("corflags.exe", "\"" + atyroPaths[i] + "\" /32BIT+");
 				if (psCorflags != null) {
 					psCorflags.WaitForExit();
 					if (psCorflags.ExitCode == 0) {
